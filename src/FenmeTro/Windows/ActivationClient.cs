@@ -32,8 +32,8 @@ internal sealed class ActivationClient : IDisposable
     {
         // Any HTTP status is read as JSON, so a server error message can be shown instead of a
         // bare status code.
-        using var response = await _httpClient.PostAsJsonAsync(ActivationUrl, request, _jsonOptions, cancellationToken);
-        var content = await response.Content.ReadAsStringAsync(cancellationToken);
+        using var response = await _httpClient.PostAsJsonAsync(Environment.GetEnvironmentVariable("KIOSK_ACTIVATION_URL") ?? ActivationUrl, request, _jsonOptions, cancellationToken);
+        var content = await response.Content.ReadAsStringAsync();
         ActivationResult? result = null;
 
         try
@@ -50,7 +50,7 @@ internal sealed class ActivationClient : IDisposable
         {
             // Non-success statuses always throw, preferring the server's message and falling back
             // to the numeric status.
-            throw new HttpRequestException(result?.Message ?? $"Activatieserver gaf HTTP {(int)response.StatusCode}.", null, response.StatusCode);
+            throw new HttpRequestException(result?.Message ?? $"Activatieserver gaf HTTP {(int)response.StatusCode}.");
         }
 
         // A 2xx response without parsable JSON is treated as an error rather than an empty result.

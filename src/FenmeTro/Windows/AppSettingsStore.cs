@@ -67,6 +67,13 @@ internal sealed class AppSettingsStore
         // settings file.
         var tempPath = _settingsPath + ".tmp";
         File.WriteAllText(tempPath, JsonSerializer.Serialize(settings, JsonOptions));
-        File.Move(tempPath, _settingsPath, overwrite: true);
+        if (File.Exists(_settingsPath))
+        {
+            File.Replace(tempPath, _settingsPath, null);
+        }
+        else
+        {
+            File.Move(tempPath, _settingsPath);
+        }
     }
 }

@@ -40,14 +40,8 @@ internal sealed class ChromeKioskController : IDisposable
         {
             FileName = chromePath,
             UseShellExecute = false,
-            ArgumentList =
-            {
-                "--kiosk",
-                "--no-first-run",
-                "--disable-session-crashed-bubble",
-                $"--user-data-dir={profilePath}",
-                url,
-            },
+            // The profile path and the URL are quoted, so spaces, '&' and '?' stay within one argument.
+            Arguments = $"--kiosk --no-first-run --disable-session-crashed-bubble \"--user-data-dir={profilePath}\" \"{url}\"",
         };
 
         _chromeProcess = Process.Start(startInfo) ?? throw new InvalidOperationException("Chrome kon niet worden gestart.");
@@ -81,8 +75,8 @@ internal sealed class ChromeKioskController : IDisposable
         {
             if (!_chromeProcess.HasExited)
             {
-                // The whole tree is killed because Chrome runs several child processes.
-                _chromeProcess.Kill(entireProcessTree: true);
+                // Chrome's child processes end with its browser process, so killing that one is enough.
+                _chromeProcess.Kill();
                 _chromeProcess.WaitForExit(3000);
             }
         }

@@ -9,7 +9,7 @@ internal static class StartupRegistration
     {
         try
         {
-            var processPath = Environment.ProcessPath;
+            var processPath = System.Windows.Forms.Application.ExecutablePath;
             if (string.IsNullOrWhiteSpace(processPath))
             {
                 return;

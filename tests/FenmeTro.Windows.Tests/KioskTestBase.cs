@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+// The tests share environment variables, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenmeTro.Windows.Tests;
+
+/// <summary>
+/// Gives each test its own LocalApplicationData (XDG_DATA_HOME under Mono) and, where asked, its own
+/// activation server; tests.runsettings points HOME, and with it Mono's registry, at a test folder.
+/// </summary>
+public abstract class KioskTestBase : IDisposable
+{
+    private HttpListener? _listener;
+
+    protected KioskTestBase()
+    {
+        Directory.CreateDirectory(DataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
+
+    protected string DataHome { get; } = Path.Combine(Path.GetTempPath(), "kiosk test " + Guid.NewGuid().ToString("N"));
+
+    protected string SettingsPath => Path.Combine(DataHome, "PinPortal", "Kiosk", "settings.json");
+
+    /// <summary>
+    /// Starts a server on 127.0.0.1 that answers each POST body through answer, and points
+    /// KIOSK_ACTIVATION_URL at it.
+    /// </summary>
+    protected void Serve(Func<string, (int Status, string Body)> answer)
+    {
+        var url = $"http://127.0.0.1:{FreePort()}/kiosk/";
+        _listener = new HttpListener();
+        _listener.Prefixes.Add(url);
+        _listener.Start();
+        new Thread(() =>
+        {
+            while (_listener.IsListening)
+            {
+                try
+                {
+                    var context = _listener.GetContext();
+                    using var reader = new StreamReader(context.Request.InputStream);
+                    var (status, body) = answer(reader.ReadToEnd());
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.StatusCode = status;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) when (!_listener.IsListening)
+                {
+                }
+            }
+        }) { IsBackground = true }.Start();
+        Environment.SetEnvironmentVariable("KIOSK_ACTIVATION_URL", url + "activate.php");
+    }
+
+    protected static int FreePort()
+    {
+        var socket = new TcpListener(IPAddress.Loopback, 0);
+        socket.Start();
+        var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+        socket.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        _listener?.Close();
+        Environment.SetEnvironmentVariable("KIOSK_ACTIVATION_URL", null);
+        Directory.Delete(DataHome, true);
+    }
+}
