@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -28,6 +29,35 @@ public abstract class KioskTestBase : IDisposable
     protected string DataHome { get; } = Path.Combine(Path.GetTempPath(), "kiosk test " + Guid.NewGuid().ToString("N"));
 
     protected string SettingsPath => Path.Combine(DataHome, "PinPortal", "Kiosk", "settings.json");
+
+    /// <summary>
+    /// Each start of the browser stand-in, as its pid followed by its arguments, each in brackets.
+    /// </summary>
+    protected string[] Starts => File.Exists(StartsPath) ? File.ReadAllLines(StartsPath) : new string[0];
+
+    private string StartsPath => Path.Combine(DataHome, "starts");
+
+    /// <summary>
+    /// Puts a browser stand-in at Chrome's per-user path that records its start and lives for the given
+    /// seconds.
+    /// </summary>
+    protected void InstallBrowser(int seconds = 30)
+    {
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(DataHome, "Google", "Chrome", "Application")).FullName, "chrome.exe");
+        File.WriteAllText(path, $"#!/bin/sh\nline=\"$$$(printf ' [%s]' \"$@\")\"\necho \"$line\" >> '{StartsPath}'\nexec sleep {seconds}\n");
+        Process.Start("chmod", $"+x \"{path}\"")!.WaitForExit();
+    }
+
+    protected static bool WaitFor(Func<bool> condition, int seconds = 5)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition() && watch.Elapsed.TotalSeconds < seconds)
+        {
+            Thread.Sleep(50);
+        }
+
+        return condition();
+    }
 
     /// <summary>
     /// Starts a server on 127.0.0.1 that answers each POST body through answer, and points
