@@ -213,9 +213,15 @@ internal sealed class MainForm : Form
                 return;
             }
 
-            // A response that is not active stops Chrome and returns to the code screen with
-            // polling back at ten seconds.
+            // A response that is not active forgets the last URL, stops Chrome and returns to the
+            // code screen with polling back at ten seconds.
             _activeUrl = null;
+            if (_settings.LastActiveUrl is not null)
+            {
+                _settings.LastActiveUrl = null;
+                _settingsStore.Save(_settings);
+            }
+
             _chrome.Stop();
             ShowActivation(result.Message ?? "Wachten op activatie…");
             _activationTimer.Interval = 10_000;
