@@ -275,13 +275,19 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>
-    /// The Exited event comes from a thread-pool thread, so StartChrome is sent back to the UI
-    /// thread.
+    /// The Exited event comes from a thread-pool thread, so the handler is sent back to the UI
+    /// thread, which alone stops and disposes Chrome's process, before it awaits and checks.
     /// </summary>
     private async void ChromeKioskExited(object? sender, EventArgs eventArgs)
     {
         if (_closing || _activeUrl is null || IsDisposed)
         {
+            return;
+        }
+
+        if (InvokeRequired)
+        {
+            BeginInvoke(() => ChromeKioskExited(sender, eventArgs));
             return;
         }
 
@@ -291,12 +297,6 @@ internal sealed class MainForm : Form
             await Task.Delay(1_000, _shutdown.Token);
             if (!_closing && _activeUrl is not null && !_chrome.IsRunning)
             {
-                if (InvokeRequired)
-                {
-                    BeginInvoke(() => StartChrome(_activeUrl!));
-                    return;
-                }
-
                 StartChrome(_activeUrl);
             }
         }
