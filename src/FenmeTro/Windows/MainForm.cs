@@ -154,7 +154,7 @@ internal sealed class MainForm : Form
         base.OnHandleCreated(eventArgs);
         // Ctrl+Alt+Shift+Q is the only built-in way to close the kiosk; the form has no border or
         // close button.
-        RegisterHotKey(Handle, ExitHotkeyId, ModControl | ModAlt | ModShift, 0x51);
+        RegisterHotKey(Handle, ExitHotkeyId, ModControl | ModAlt | ModShift, (uint)Keys.Q);
     }
 
     protected override void OnHandleDestroyed(EventArgs eventArgs)

@@ -18,6 +18,6 @@ internal static class Program
         }
 
         // The using declaration keeps the mutex alive until Run returns.
-        System.Windows.Forms.Application.Run(new MainForm());
+        Application.Run(new MainForm());
     }
 }
